@@ -1,0 +1,6 @@
+namespace Talmemex;
+
+/// <summary>
+/// The edit operations on offer.
+/// </summary>
+enum EditMode { Crop, Redact, Annotate, Adjust }
