@@ -1,10 +1,5 @@
 namespace Talmemex;
 
-/// <summary>
-/// File categories that decide which conversion targets and tools are offered.
-/// </summary>
-internal enum Kind { Image, Video, Audio, Pdf, Document, Subtitle, Archive, Other }
-
 internal static class Catalog
 {
     /// <summary>

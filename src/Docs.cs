@@ -6,6 +6,7 @@ using System.IO.Compression;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Text.Json;
 using System.Windows.Forms;
 using System.Xml.Linq;
@@ -175,7 +176,7 @@ static class Docs
                     var fmt = new StringFormat { Trimming = StringTrimming.Word };
                     if (IsArabic(s)) fmt.FormatFlags |= StringFormatFlags.DirectionRightToLeft;
                     var rect = new SizeF(area.Width, area.Bottom - y);
-                    g.MeasureString(s, font, rect, fmt, out int fit, out _);
+                    g.MeasureString(s, font, rect, fmt, out int fit, out int _);
                     var h = g.MeasureString(s[..Math.Max(1, fit)], font, area.Width, fmt);
                     g.DrawString(s[..Math.Max(1, fit)], font, Brushes.Black, new RectangleF(area.Left, y, area.Width, h.Height + 2), fmt);
                     y += h.Height + 4;

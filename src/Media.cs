@@ -1,11 +1,11 @@
 global using System;
 global using System.Collections.Generic;
-global using System.Drawing;
 global using System.IO;
 global using System.Linq;
 global using System.Text;
 global using System.Threading.Tasks;
 global using Windows.Media.SpeechRecognition;
+using System.Drawing;
 
 namespace Talmemex;
 
@@ -213,7 +213,7 @@ static class Media
     }
 
     // mode: 0 small (720p), 1 medium (1080p), 2 high (source resolution). size: target MB or null.
-    public static string CompressVideo(string src, int mode, double? targetMB)
+    public static string CompressVideo(string src, int mode, double? targetMB = null)
     {
         var outPath = Tagged(src, "compressed", "mp4");
         var tail = new[] { "-movflags", "+faststart" };

@@ -204,7 +204,7 @@ internal sealed class PlayerWindow : Window
         };
     }
 
-    private static Button Btn(string text, Action click, bool primary = false)
+    internal static Button Btn(string text, Action click, bool primary = false)
     {
         var b = new Button { Content = S.T(text), MinWidth = 44, Height = 32,
             Margin = new(0, 0, 6, 0), Padding = new(12, 0, 12, 0),

@@ -73,7 +73,7 @@ namespace Talmemex
                     if (t == null) return null;
                     // Trim uses one start and end chosen while watching the first file, so it
                     // returns one output even when several files are selected.
-                    return () => new List<string> { Media.Trim(first, t.Value.start, t.Value.end, kind == Kind.Video) };
+                    return () => new List<string> { Media.Trim(first, t.Value.Start, t.Value.End, kind == Kind.Video) };
                 }
 
                 case Tool.Crop:

@@ -1,0 +1,84 @@
+using System.Globalization;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using Talmemex;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Core;
+using UglyToad.PdfPig.Fonts.Standard14Fonts;
+using UglyToad.PdfPig.Writer;
+
+/// <summary>Inputs the tests make for themselves, and readings of what the jobs give back.</summary>
+static class Make
+{
+    public static string Dir() => Directory.CreateTempSubdirectory("talmemex-").FullName;
+
+    /// <summary>Runs ffmpeg through the program's own runner into dir/name.</summary>
+    public static string Ff(string dir, string name, params string[] args)
+    {
+        var path = Path.Combine(dir, name);
+        Media.Run(args, path);
+        return path;
+    }
+
+    public static string Picture(string dir, string name, string size = "160x120")
+        => Ff(dir, name, "-f", "lavfi", "-i", $"testsrc=size={size}", "-frames:v", "1");
+
+    /// <summary>A test pattern with a 440 Hz tone, or with silence.</summary>
+    public static string Clip(string dir, string name = "clip.mp4", double seconds = 2, bool silent = false, params string[] extra)
+        => Ff(dir, name, new[] { "-f", "lavfi", "-i", $"testsrc=size=320x240:rate=30:duration={seconds}",
+                "-f", "lavfi", "-i", silent ? $"anullsrc=r=48000:cl=stereo:d={seconds}" : $"sine=frequency=440:duration={seconds}",
+                "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest" }.Concat(extra).ToArray());
+
+    /// <summary>Sound from an aevalsrc expression, one a channel, e.g. "0.5*sin(440*2*PI*t)|0".</summary>
+    public static string Sound(string dir, string name, string exprs = "0.5*sin(440*2*PI*t)", double seconds = 2)
+        => Ff(dir, name, "-f", "lavfi", "-i", $"aevalsrc={exprs}:s=48000:d={seconds}");
+
+    /// <summary>Blank pages, each as wide as given, in points, so that the pages can be told apart.</summary>
+    public static string Pdf(string dir, string name, params double[] widths)
+    {
+        var path = Path.Combine(dir, name);
+        using var doc = new PdfDocument();
+        foreach (var w in widths) { var page = doc.AddPage(); page.Width = PdfSharp.Drawing.XUnit.FromPoint(w); }
+        doc.Save(path);
+        return path;
+    }
+
+    public static string TextPdf(string dir, string name, string text)
+    {
+        var builder = new PdfDocumentBuilder();
+        var page = builder.AddPage(PageSize.A4);
+        page.AddText(text, 12, new PdfPoint(72, 720), builder.AddStandard14Font(Standard14Font.Helvetica));
+        var path = Path.Combine(dir, name);
+        File.WriteAllBytes(path, builder.Build());
+        return path;
+    }
+
+    /// <summary>Each page's width in points and its rotation.</summary>
+    public static (double Width, int Rotate)[] Pages(string pdf)
+    {
+        using var doc = PdfReader.Open(pdf, PdfDocumentOpenMode.Import);
+        return doc.Pages.Cast<PdfPage>().Select(p => (Math.Round(p.Width.Point), p.Rotate)).ToArray();
+    }
+
+    public static string Stream(string path, string select, string entry)
+        => Media.Probe("-select_streams", select, "-show_entries", "stream=" + entry, "-of", "csv=p=0", path);
+
+    /// <summary>The sound as 16-bit samples at 8 kHz, the channels interleaved.</summary>
+    public static short[] Samples(string path, int channels = 1)
+    {
+        var raw = Ff(Dir(), "raw.pcm", "-i", path, "-vn", "-f", "s16le", "-ac", channels.ToString(), "-ar", "8000");
+        var bytes = File.ReadAllBytes(raw);
+        return Enumerable.Range(0, bytes.Length / 2).Select(i => BitConverter.ToInt16(bytes, i * 2)).ToArray();
+    }
+
+    /// <summary>Root mean square of the samples from one second to another, of one channel of several.</summary>
+    public static double Rms(short[] s, double from, double to, int channel = 0, int channels = 1)
+    {
+        var part = Enumerable.Range((int)(from * 8000), (int)((to - from) * 8000)).Select(i => (double)s[i * channels + channel]).ToArray();
+        return Math.Sqrt(part.Average(v => v * v));
+    }
+
+    /// <summary>The frame at a time as grey bytes, a row after another.</summary>
+    public static byte[] Gray(string path, double t)
+        => File.ReadAllBytes(Ff(Dir(), "frame.raw", "-ss", t.ToString(CultureInfo.InvariantCulture), "-i", path, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "gray"));
+}
