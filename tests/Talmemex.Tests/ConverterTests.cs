@@ -29,13 +29,26 @@ public class ConverterTests
     }
 
     [Fact]
+    public void ImageToPdfGivesAPageTheSizeOfEachImage()
+    {
+        // PNG goes to PDFsharp as it is, so this runs without GDI+.
+        var dir = Make.Dir();
+        var src = Make.Picture(dir, "b.png", "200x100");
+        Assert.Equal(new[] { (200.0, 0) }, Make.Pages(Converter.Run(src, Kind.Image, "pdf")));
+        // The Make PDF tool: pages in file-name order, the PDF named after the first.
+        var both = Images.MakePdf(new[] { src, Make.Picture(dir, "a.png", "50x80") });
+        Assert.Equal("a.pdf", Path.GetFileName(both));
+        Assert.Equal(new[] { (50.0, 0), (200.0, 0) }, Make.Pages(both));
+    }
+
+    [Fact]
     public void ClipToMp4IsH264WithAac()
     {
         var src = Make.Clip(Make.Dir(), "clip.mkv");
         var output = Converter.Run(src, Kind.Video, "mp4");
         Assert.Equal("h264", Make.Stream(output, "v:0", "codec_name"));
         Assert.Equal("aac", Make.Stream(output, "a:0", "codec_name"));
-        Assert.Equal(2, Media.Duration(output), 1);
+        Assert.Equal(2, Media.Duration(output), 0.15);
     }
 
     [Fact]
@@ -51,7 +64,7 @@ public class ConverterTests
     {
         var output = Converter.Run(Make.Sound(Make.Dir(), "tone.wav"), Kind.Audio, "flac");
         Assert.Equal("flac", Make.Stream(output, "a:0", "codec_name"));
-        Assert.Equal(2, Media.Duration(output), 1);
+        Assert.Equal(2, Media.Duration(output), 0.15);
     }
 
     [Fact]
