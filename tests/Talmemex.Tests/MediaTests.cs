@@ -78,7 +78,7 @@ public class MediaTests
         Assert.Equal(new[] { "a - 1.mp4", "a - 2.mp4", "a - 3.mp4" }, files.Select(Path.GetFileName));
         Assert.All(files, f => Assert.Equal(1, Media.Duration(f), 0.15));
 
-        var shot = Media.Snapshot(src, 75.4 / 60);
+        var shot = Media.Snapshot(src, 1.5);
         Assert.Equal("a (frame 00-01).png", Path.GetFileName(shot));
         Assert.Equal("png,320,240", Make.Stream(shot, "v:0", "codec_name,width,height"));
 
