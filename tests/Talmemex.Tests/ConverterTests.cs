@@ -29,6 +29,15 @@ public class ConverterTests
     }
 
     [Fact]
+    public void HeicIsReadAtItsOwnSize()
+    {
+        var dir = Make.Dir();
+        var heic = Path.Combine(dir, "odd.heic");
+        Heic.Write(Make.Picture(dir, "odd.png", "101x75"), heic);
+        Assert.Equal("mjpeg,101,75", Make.Stream(Converter.Run(heic, Kind.Image, "jpg"), "v:0", "codec_name,width,height"));
+    }
+
+    [Fact]
     public void ImageToPdfGivesAPageTheSizeOfEachImage()
     {
         // PNG goes to PDFsharp as it is, so this runs without GDI+.
