@@ -33,6 +33,31 @@ static class Make
     public static string Sound(string dir, string name, string exprs = "0.5*sin(440*2*PI*t)", double seconds = 2)
         => Ff(dir, name, "-f", "lavfi", "-i", $"aevalsrc={exprs}:s=48000:d={seconds}");
 
+    /// <summary>
+    /// A copy of a JPEG with an EXIF block after its start marker: camera make and model, the
+    /// orientation given, and the GPS position 48°51'29.5" N, 2°17'40.2" W.
+    /// </summary>
+    public static string Exif(string jpg, string name, int orientation = 1)
+    {
+        // Little-endian TIFF: IFD0 at 8, its text at 62, the GPS IFD at 80 and its rationals at 134.
+        var tiff = new MemoryStream();
+        var w = new BinaryWriter(tiff);
+        void Entry(int tag, int type, int count, uint value) { w.Write((ushort)tag); w.Write((ushort)type); w.Write(count); w.Write(value); }
+        w.Write("II*\0"u8); w.Write(8);
+        w.Write((ushort)4);
+        Entry(0x010F, 2, 10, 62); Entry(0x0110, 2, 7, 72); Entry(0x0112, 3, 1, (uint)orientation); Entry(0x8825, 4, 1, 80);
+        w.Write(0); w.Write("Testmaker\0T-1000\0\0"u8);
+        w.Write((ushort)4);
+        Entry(1, 2, 2, 'N'); Entry(2, 5, 3, 134); Entry(3, 2, 2, 'W'); Entry(4, 5, 3, 158);
+        w.Write(0);
+        foreach (var n in new uint[] { 48, 1, 51, 1, 295, 10, 2, 1, 17, 1, 402, 10 }) w.Write(n);
+        var bytes = File.ReadAllBytes(jpg);
+        var path = Path.Combine(Path.GetDirectoryName(jpg)!, name);
+        int length = 8 + (int)tiff.Length;
+        File.WriteAllBytes(path, [.. bytes[..2], 0xFF, 0xE1, (byte)(length >> 8), (byte)length, .. "Exif\0\0"u8, .. tiff.ToArray(), .. bytes[2..]]);
+        return path;
+    }
+
     /// <summary>Blank pages, each as wide as given, in points, so that the pages can be told apart.</summary>
     public static string Pdf(string dir, string name, params double[] widths)
     {

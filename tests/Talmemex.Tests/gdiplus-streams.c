@@ -1,0 +1,58 @@
+/* The GDI+ stream calls that Debian's libgdiplus leaves unimplemented, for the image tests on
+   Linux. Gdi.cs compiles this when the tests start, linked against libgdiplus, which does all the
+   rest. Each call goes through a temporary file and libgdiplus's own file calls: the IStream is
+   read or written through its vtable, where slot 3 is Read and slot 4 is Write. */
+#include <stdint.h>
+#include <stdio.h>
+#include <string.h>
+#include <unistd.h>
+
+typedef int32_t (*Transfer)(void *stream, void *buffer, uint32_t count, uint32_t *done);
+enum { Ok = 0, Win32Error = 7 };
+
+int GdipLoadImageFromFile(const uint16_t *path, void **image);
+int GdipSaveImageToFile(void *image, const uint16_t *path, const void *clsid, const void *params);
+
+static Transfer Slot(void *stream, int slot) { return (*(Transfer **)stream)[slot]; }
+
+/* A new temporary file, its name in UTF-8 and in UTF-16 as GDI+ takes paths. */
+static void TempFile(char *name, uint16_t *wide)
+{
+    strcpy(name, "/tmp/gdiplus-XXXXXX");
+    close(mkstemp(name));
+    for (int i = 0; (wide[i] = (unsigned char)name[i]) != 0; i++) ;
+}
+
+int GdipLoadImageFromStream(void *stream, void **image)
+{
+    char name[32], buffer[65536];
+    uint16_t wide[32];
+    uint32_t done;
+    TempFile(name, wide);
+    FILE *f = fopen(name, "wb");
+    while (Slot(stream, 3)(stream, buffer, sizeof buffer, &done) >= 0 && done > 0) fwrite(buffer, 1, done, f);
+    fclose(f);
+    int status = GdipLoadImageFromFile(wide, image);
+    unlink(name);
+    return status;
+}
+
+int GdipCreateBitmapFromStream(void *stream, void **bitmap) { return GdipLoadImageFromStream(stream, bitmap); }
+
+int GdipSaveImageToStream(void *image, void *stream, const void *clsid, const void *params)
+{
+    char name[32], buffer[65536];
+    uint16_t wide[32];
+    uint32_t done;
+    size_t n;
+    TempFile(name, wide);
+    int status = GdipSaveImageToFile(image, wide, clsid, params);
+    FILE *f = fopen(name, "rb");
+    while (status == Ok && (n = fread(buffer, 1, sizeof buffer, f)) > 0)
+        if (Slot(stream, 4)(stream, buffer, (uint32_t)n, &done) < 0) status = Win32Error;
+    fclose(f);
+    unlink(name);
+    return status;
+}
+
+int GdipImageForceValidation(void *image) { return Ok; }
