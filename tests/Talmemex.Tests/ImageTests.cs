@@ -29,6 +29,14 @@ public class ImageTests
     }
 
     [Fact]
+    public void CompressImageKeepsTheWayAPhotoStands()
+    {
+        var dir = Make.Dir();
+        var sideways = Make.Exif(Make.Picture(dir, "sensor.jpg", "640x480"), "phone.jpg", orientation: 6);
+        Assert.Equal("480,640", Make.Stream(Images.Compress(sideways, 1), "v:0", "width,height"));
+    }
+
+    [Fact]
     public void MetadataIsShownThenStripped()
     {
         var dir = Make.Dir();
@@ -37,6 +45,7 @@ public class ImageTests
         Assert.Contains("Camera make: Testmaker", summary);
         Assert.Contains("Camera model: T-1000", summary);
         Assert.Contains("GPS position: 48.858194, -2.2945", summary);
+        Assert.DoesNotContain(summary, line => line.StartsWith("Tag 0x0001"));
         var clean = Images.StripMetadata(photo);
         Assert.Equal("photo (clean).jpg", Path.GetFileName(clean));
         Assert.Equal("320,240", Make.Stream(clean, "v:0", "width,height"));
@@ -66,11 +75,12 @@ public class ImageTests
     }
 
     [Fact]
-    public void MakePdfFromWebpAndJpegGivesAPageTheSizeOfEachImage()
+    public void MakePdfGivesAPageTheSizeOfEachImageAsItStands()
     {
         var dir = Make.Dir();
-        var pdf = Images.MakePdf(new[] { Make.Picture(dir, "b.jpg", "200x100"), Make.Picture(dir, "a.webp", "50x80") });
-        Assert.Equal(new[] { (50.0, 0), (200.0, 0) }, Make.Pages(pdf));
+        var sideways = Make.Exif(Make.Picture(dir, "sensor.jpg", "640x480"), "c.jpg", orientation: 8);
+        var pdf = Images.MakePdf(new[] { Make.Picture(dir, "b.jpg", "200x100"), Make.Picture(dir, "a.webp", "50x80"), sideways });
+        Assert.Equal(new[] { (50.0, 0), (200.0, 0), (480.0, 0) }, Make.Pages(pdf));
     }
 
     [Fact]
