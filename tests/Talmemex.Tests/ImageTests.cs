@@ -1,3 +1,4 @@
+using System.Drawing;
 using System.Text.RegularExpressions;
 using Talmemex;
 using Xunit;
@@ -95,9 +96,39 @@ public class ImageTests
     }
 
     [Fact]
-    public void BackgroundNeedsItsModel()
+    public void BackgroundIsRemovedWithTheModel()
     {
-        var src = Make.Picture(Make.Dir(), "subject.jpg");
+        var dir = Make.Dir();
+        var model = Path.Combine(AppContext.BaseDirectory, "models", "u2netp.onnx");
+        Directory.CreateDirectory(Path.GetDirectoryName(model)!);
+        File.Delete(model);
+        var src = Make.Ff(dir, "box.png", "-f", "lavfi", "-i", "color=c=0x202020:size=400x300", "-vf", "drawbox=x=120:y=90:w=160:h=120:color=white:t=fill", "-frames:v", "1");
         Assert.Equal("The background model is missing next to the app", Assert.Throws<ConvError>(() => Background.Run(src, 0)).Message);
+
+        Make.Model(model);
+        var png = Background.Run(src, 0);
+        Assert.Equal(Path.Combine(dir, "box (no background).png"), png);
+        using (var cut = new Bitmap(png))
+        {
+            Assert.Equal((400, 300), (cut.Width, cut.Height));
+            Assert.Equal(0, cut.GetPixel(2, 2).A);
+            Assert.Equal(Color.White.ToArgb(), cut.GetPixel(200, 150).ToArgb());
+        }
+        var orange = Background.Run(src, 3);
+        Assert.Equal(Path.Combine(dir, "box (orange background).jpg"), orange);
+        using (var flat = new Bitmap(orange))
+        {
+            Near(Color.FromArgb(255, 140, 41), flat.GetPixel(2, 2));
+            Near(Color.White, flat.GetPixel(200, 150));
+        }
+
+        var black = Make.Ff(Make.Dir(), "black.png", "-f", "lavfi", "-i", "color=c=black:size=400x300", "-frames:v", "1");
+        Assert.Equal("No subject was found in the image", Assert.Throws<ConvError>(() => Background.Run(black, 0)).Message);
+        Assert.Equal(new[] { black }, Directory.GetFiles(Path.GetDirectoryName(black)!));
+    }
+
+    static void Near(Color expected, Color actual)
+    {
+        foreach (var (e, a) in new[] { (expected.R, actual.R), (expected.G, actual.G), (expected.B, actual.B) }) Assert.InRange(a, e - 8, e + 8);
     }
 }

@@ -58,6 +58,28 @@ static class Make
         return path;
     }
 
+    /// <summary>
+    /// A stand-in for the background model, in ONNX's protobuf: one ReduceMean over the channels
+    /// of a 1×3×320×320 input, so the mask is the mean of the normalised channels and bright
+    /// parts are the subject.
+    /// </summary>
+    public static void Model(string path)
+    {
+        static byte[] Varint(long v) => v < 0x80 ? [(byte)v] : [(byte)(v & 0x7F | 0x80), .. Varint(v >> 7)];
+        static byte[] Int(int field, long v) => [.. Varint(field << 3), .. Varint(v)];
+        static byte[] Bytes(int field, byte[] body) => [.. Varint(field << 3 | 2), .. Varint(body.Length), .. body];
+        static byte[] Text(int field, string s) => Bytes(field, System.Text.Encoding.UTF8.GetBytes(s));
+        // ValueInfoProto: name, and a float tensor type (elem_type 1) with its shape's dim_values.
+        static byte[] Value(int field, string name, params int[] dims)
+            => Bytes(field, [.. Text(1, name), .. Bytes(2, Bytes(1, [.. Int(1, 1), .. Bytes(2, dims.SelectMany(d => Bytes(1, Int(1, d))).ToArray())]))]);
+        // NodeProto: input, output, op_type, and the attribute axes = [1] (type 7, a list of ints).
+        var node = Bytes(1, [.. Text(1, "x"), .. Text(2, "y"), .. Text(4, "ReduceMean"), .. Bytes(5, [.. Text(1, "axes"), .. Int(8, 1), .. Int(20, 7)])]);
+        // GraphProto: the node, its name, input and output.
+        var graph = Bytes(7, [.. node, .. Text(2, "g"), .. Value(11, "x", 1, 3, 320, 320), .. Value(12, "y", 1, 1, 320, 320)]);
+        // ModelProto: ir_version 7, the graph, and opset 13 of the default domain.
+        File.WriteAllBytes(path, [.. Int(1, 7), .. graph, .. Bytes(8, Int(2, 13))]);
+    }
+
     /// <summary>Blank pages, each as wide as given, in points, so that the pages can be told apart.</summary>
     public static string Pdf(string dir, string name, params double[] widths)
     {
