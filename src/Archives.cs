@@ -79,10 +79,10 @@ static class Archives
             else
                 SystemTar(src, folder);
         }
-        catch (Exception e) when (e is not ConvError)
+        catch (Exception e)
         {
             try { Directory.Delete(folder, true); } catch { }
-            throw new ConvError("Couldn’t extract this archive");
+            throw e as ConvError ?? new ConvError("Couldn’t extract this archive");
         }
 
         // An archive that holds a single folder is unwrapped so the result

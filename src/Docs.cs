@@ -90,7 +90,8 @@ static class Docs
         var sb = new StringBuilder();
         foreach (var para in xml.Descendants(w + "p"))
         {
-            foreach (var node in para.Descendants())
+            // A nested w:p, such as a text box's, is left for its own turn of the outer loop.
+            foreach (var node in para.Descendants().Where(n => n.Ancestors(w + "p").First() == para))
             {
                 // Only text, tab and break nodes are kept; all other Word markup is dropped. Every
                 // w:p ends with a newline, including nested ones.
@@ -109,7 +110,10 @@ static class Docs
         using var s = (z.GetEntry("content.xml") ?? throw new ConvError("Couldn’t read the document")).Open();
         XNamespace t = "urn:oasis:names:tc:opendocument:xmlns:text:1.0";
         var xml = XDocument.Load(s);
-        return string.Join("\n", xml.Descendants().Where(x => x.Name == t + "p" || x.Name == t + "h").Select(x => x.Value));
+        bool IsPara(XElement x) => x.Name == t + "p" || x.Name == t + "h";
+        // A nested paragraph, such as a text box's, gives its text once, on its own line.
+        return string.Join("\n", xml.Descendants().Where(IsPara)
+            .Select(x => string.Concat(x.DescendantNodes().OfType<XText>().Where(n => n.Ancestors().First(IsPara) == x))));
     }
 
     public static void WriteTxt(List<string> paras, string outPath)
@@ -467,20 +471,21 @@ static class Docs
             {
                 using var page = rendered.GetPage((uint)i);
                 using var stream = new InMemoryRandomAccessStream();
-                // Renders at 150 dpi, since PDF points are 1/72 inch; a 612 pt page becomes 1275
-                // px wide.
-                var opts = new global::Windows.Data.Pdf.PdfPageRenderOptions { DestinationWidth = (uint)(page.Size.Width * 150.0 / 72.0) };
+                // The page size comes in device-independent pixels of 1/96 inch; w and h are in PDF
+                // points of 1/72 inch. Renders at 150 dpi, so a 612 pt page becomes 1275 px wide.
+                double w = page.Size.Width * 72 / 96, h = page.Size.Height * 72 / 96;
+                var opts = new global::Windows.Data.Pdf.PdfPageRenderOptions { DestinationWidth = (uint)(w * 150.0 / 72.0) };
                 WinRt.AsTask(page.RenderToStreamAsync(stream, opts)).GetAwaiter().GetResult();
                 using var bmp = new System.Drawing.Bitmap(WindowsRuntimeStreamExtensions.AsStream(stream));
                 var newPage = output.AddPage();
-                newPage.Width = XUnit.FromPoint(page.Size.Width);
-                newPage.Height = XUnit.FromPoint(page.Size.Height);
+                newPage.Width = XUnit.FromPoint(w);
+                newPage.Height = XUnit.FromPoint(h);
                 using var ms = new MemoryStream(Images.EncodeJpeg(bmp, 60));
                 using var img = XImage.FromStream(ms);
                 using var gfx = XGraphics.FromPdfPage(newPage);
                 // The image is drawn across the page at its original size in points, so the page
                 // layout is kept.
-                gfx.DrawImage(img, 0, 0, page.Size.Width, page.Size.Height);
+                gfx.DrawImage(img, 0, 0, w, h);
             }
             else output.AddPage(input.Pages[i]);
         }

@@ -72,6 +72,7 @@ internal sealed class ImageEditor : Window
         // The adjust preview is rendered from a copy reduced by Images.Resized so slider drags
         // stay responsive. Saving still goes through State.Render on the full source.
         if (mode == EditMode.Adjust) previewBase = Images.Resized(image, 1600);
+        Closed += (_, _) => previewBase?.Dispose();
         view.Source = Draw.ToSource(image);
 
         // the image + overlay must not be mirrored even when the app UI is in

@@ -183,9 +183,9 @@ internal sealed class PlayerWindow : Window
     private double Now => media.Position.TotalSeconds;
 
     /// <summary>
-    /// Shows minutes and tenths of seconds, e.g. 75.25 becomes "1:15.3".
+    /// Shows minutes and tenths of seconds, e.g. 75.25 becomes "1:15.3" and 59.97 "1:00.0".
     /// </summary>
-    private static string Clock(double t) => $"{(int)(t / 60)}:{t % 60:00.0}";
+    private static string Clock(double t) => $"{(int)(Math.Round(t, 1, MidpointRounding.AwayFromZero) / 60)}:{Math.Round(t, 1, MidpointRounding.AwayFromZero) % 60:00.0}";
 
     private void Refresh()
     {

@@ -44,10 +44,10 @@ internal static class S
     });
 
     /// <summary>
-    /// Escaped quotes are handled before escaped backslashes, so a doubled backslash followed by n
-    /// still becomes a newline rather than a backslash and n.
+    /// Each escape is read once, left to right, so a doubled backslash followed by n stays a
+    /// backslash and n.
     /// </summary>
-    private static string Unescape(string s) => s.Replace("\\n", "\n").Replace("\\\"", "\"").Replace("\\\\", "\\");
+    private static string Unescape(string s) => Regex.Replace(s, @"\\([n""\\])", m => m.Groups[1].Value == "n" ? "\n" : m.Groups[1].Value);
 
     // C-printf placeholders -> .NET, padding zeros (%02d) and decimals (%.1f) preserved.
     private static string Fmt(string s)

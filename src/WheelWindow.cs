@@ -90,9 +90,10 @@ sealed class WheelWindow : Window
         Topmost = true;
         ShowInTaskbar = false;
         ResizeMode = ResizeMode.NoResize;
-        WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        // Positioning is best effort; failing to read the work area leaves the window centred.
-        try { Top = SystemParameters.WorkArea.Top + Appearance.TargetTop; } catch { }
+        // Centred by hand, since CenterScreen would override Top. Positioning is best effort;
+        // failing to read the work area leaves the window where Windows puts it.
+        WindowStartupLocation = WindowStartupLocation.Manual;
+        try { var area = SystemParameters.WorkArea; Left = area.Left + (area.Width - Size) / 2; Top = area.Top + Appearance.TargetTop; } catch { }
 
         canvas = new Canvas { Width = Size, Height = Size, Background = Brushes.Transparent };
         Content = canvas;

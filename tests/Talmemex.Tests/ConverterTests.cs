@@ -96,6 +96,20 @@ public class ConverterTests
         using (var zip = ZipFile.OpenRead(docx))
             Assert.Contains("<w:bidi />", new StreamReader(zip.GetEntry("word/document.xml")!.Open()).ReadToEnd());
         Assert.Equal("one\r\nاثنان", File.ReadAllText(Converter.Run(docx, Kind.Document, "txt")));
+        // A text box's paragraph, nested inside another, is read once, on its own line.
+        var boxed = Path.Combine(dir, "boxed.docx");
+        using (var zip = ZipFile.Open(boxed, ZipArchiveMode.Create))
+        using (var xml = new StreamWriter(zip.CreateEntry("word/document.xml").Open()))
+            xml.Write("<w:document xmlns:w=\"http://schemas.openxmlformats.org/wordprocessingml/2006/main\"><w:body><w:p><w:r><w:t>outer</w:t></w:r>"
+                + "<w:r><w:txbxContent><w:p><w:r><w:t>box</w:t></w:r></w:p></w:txbxContent></w:r></w:p></w:body></w:document>");
+        Assert.Equal(new[] { "outer", "box" }, Docs.ReadParagraphs(boxed));
+        var odt = Path.Combine(dir, "boxed.odt");
+        using (var zip = ZipFile.Open(odt, ZipArchiveMode.Create))
+        using (var xml = new StreamWriter(zip.CreateEntry("content.xml").Open()))
+            xml.Write("<office:document-content xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:text=\"urn:oasis:names:tc:opendocument:xmlns:text:1.0\" "
+                + "xmlns:draw=\"urn:oasis:names:tc:opendocument:xmlns:drawing:1.0\"><office:body><office:text><text:p>outer<draw:frame><draw:text-box><text:p>box</text:p>"
+                + "</draw:text-box></draw:frame></text:p></office:text></office:body></office:document-content>");
+        Assert.Equal(new[] { "outer", "box" }, Docs.ReadParagraphs(odt));
 
         var html = Path.Combine(dir, "page.html");
         File.WriteAllText(html, "<html><head><title>x</title><style>p{}</style></head><body><p>First &amp; best</p><p>Second<br>line</p></body></html>");
