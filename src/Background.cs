@@ -61,12 +61,12 @@ internal static class Background
             Marshal.Copy(data.Scan0 + y * data.Stride, row, 0, row.Length);
             for (int x = 0; x < N; x++)
             {
-                // Format24bppRgb rows hold bytes in blue, green, red order. So the variable named
-                // b holds the red byte, and channel 0 receives red.
-                float r = row[x * 3] / 255f, g = row[x * 3 + 1] / 255f, b = row[x * 3 + 2] / 255f;
-                input[0, 0, y, x] = (b - mean[0]) / sd[0];
+                // Format24bppRgb rows hold bytes in blue, green, red order, and channel 0 receives
+                // red.
+                float b = row[x * 3] / 255f, g = row[x * 3 + 1] / 255f, r = row[x * 3 + 2] / 255f;
+                input[0, 0, y, x] = (r - mean[0]) / sd[0];
                 input[0, 1, y, x] = (g - mean[1]) / sd[1];
-                input[0, 2, y, x] = (r - mean[2]) / sd[2];
+                input[0, 2, y, x] = (b - mean[2]) / sd[2];
             }
         }
         small.UnlockBits(data);
