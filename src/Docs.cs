@@ -303,7 +303,7 @@ static class Docs
     {
         // Windows.Data.Pdf only opens a StorageFile, which needs a full path. The async calls are
         // waited on synchronously.
-        var doc = WinRt.AsTask(global::Windows.Data.Pdf.PdfDocument.LoadFromFileAsync((StorageFile)WinRt.AsTask(StorageFile.GetFileFromPathAsync(Path.GetFullPath(src))).GetAwaiter().GetResult())).GetAwaiter().GetResult();
+        var doc = WinRt.AsTask(global::Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(WinRt.AsTask(StorageFile.GetFileFromPathAsync(Path.GetFullPath(src))).GetAwaiter().GetResult())).GetAwaiter().GetResult();
         int total = (int)doc.PageCount;
         if (total == 0) throw new ConvError("Couldn’t open the PDF");
         string name = Path.GetFileNameWithoutExtension(src);

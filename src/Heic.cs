@@ -123,10 +123,10 @@ internal static class Heic
         var levelIdc = r[14];
         var ms = new MemoryStream();
         ms.WriteByte(1);
-        ms.WriteByte((byte)profileIdc);
+        ms.WriteByte(profileIdc);
         ms.Write(profileCompat);
         ms.Write(constraints);
-        ms.WriteByte((byte)levelIdc);
+        ms.WriteByte(levelIdc);
         ms.Write(U16(0xF000));           // reserved + min_spatial_segmentation_idc = 0
         ms.WriteByte(0xFC);              // reserved + parallelismType = 0
         ms.WriteByte((byte)(0xFC | 1));  // reserved + chromaFormat = 1 (4:2:0)

@@ -245,7 +245,7 @@ internal sealed class PlayerWindow : Window
         if (window.failed)
             return Dialogs.Times(S.F("Snapshot — {0}", Path.GetFileName(path)),
                 new[] { "Time" }, new[] { "0:00" })?[0];
-        return window.Done ? window.SnapshotAt : (double?)null;
+        return window.Done ? window.SnapshotAt : null;
     }
 
     public static List<(double Start, double End)>? AskBleep(string path)

@@ -33,7 +33,7 @@ namespace Talmemex
                         if (mode == null) return null;
                         // Choice index 3 is the WhatsApp preset; 15 MB leaves headroom under the
                         // 16 MB named in its label. The other presets pass no target size.
-                        double? mb = mode == 3 ? 15 : (double?)null;
+                        double? mb = mode == 3 ? 15 : null;
                         // Index 4 is "Custom size…"; the value from the number dialog (1 to 4000,
                         // default 25) replaces any preset target.
                         if (mode == 4)
@@ -156,7 +156,7 @@ namespace Talmemex
                 }
 
                 case Tool.Mute:
-                    return kind == Kind.Video ? (Func<List<string>>)(() => Each(files, Media.Mute)) : null;
+                    return kind == Kind.Video ? () => Each(files, Media.Mute) : null;
 
                 case Tool.Split:
                 {
@@ -178,7 +178,7 @@ namespace Talmemex
                 case Tool.Join:
                     // Join merges every selected file into a single output, in the order of the
                     // files array.
-                    return kind == Kind.Video ? (Func<List<string>>)(() => new List<string> { Media.Join(files) }) : null;
+                    return kind == Kind.Video ? () => new List<string> { Media.Join(files) } : null;
 
                 case Tool.Metadata:
                 {
@@ -209,7 +209,7 @@ namespace Talmemex
                 }
 
                 case Tool.Normalize:
-                    return kind == Kind.Audio ? (Func<List<string>>)(() => Each(files, Media.Normalize)) : null;
+                    return kind == Kind.Audio ? () => Each(files, Media.Normalize) : null;
 
                 case Tool.Channels:
                 {
@@ -234,16 +234,16 @@ namespace Talmemex
                 }
 
                 case Tool.MakePdf:
-                    return kind == Kind.Image ? (Func<List<string>>)(() => new List<string> { Images.MakePdf(files, null) }) : null;
+                    return kind == Kind.Image ? () => new List<string> { Images.MakePdf(files, null) } : null;
 
                 case Tool.Collage:
-                    return kind == Kind.Image ? (Func<List<string>>)(() => new List<string> { Images.Collage(files) }) : null;
+                    return kind == Kind.Image ? () => new List<string> { Images.Collage(files) } : null;
 
                 case Tool.SplitPdf:
-                    return kind == Kind.Pdf ? (Func<List<string>>)(() => Each(files, Docs.SplitPdf)) : null;
+                    return kind == Kind.Pdf ? () => Each(files, Docs.SplitPdf) : null;
 
                 case Tool.MergePdf:
-                    return kind == Kind.Pdf ? (Func<List<string>>)(() => new List<string> { Docs.MergePdf(files) }) : null;
+                    return kind == Kind.Pdf ? () => new List<string> { Docs.MergePdf(files) } : null;
 
                 case Tool.Reorder:
                 {
