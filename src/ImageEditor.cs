@@ -184,10 +184,9 @@ internal sealed class ImageEditor : Window
                 }
                 left.Children.Add(Btn("Reset", () =>
                 {
-                    double[] neutral = { 0, 1, 1, 0 };
                     // Setting each slider raises ValueChanged, which writes the neutral values
                     // back into State.AdjustValues and re-renders the preview.
-                    for (int j = 0; j < 4; j++) sliders[j].Value = neutral[j];
+                    for (int j = 0; j < 4; j++) sliders[j].Value = defaults[j];
                     // The view is then reset to the full-size source image.
                     view.Source = Draw.ToSource(source);
                 }));

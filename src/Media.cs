@@ -185,7 +185,7 @@ static class Media
     }
 
     // Encode args per container — for re-encodes that just need the right codec
-    static string[][] VideoCodec(string ext, string vf = "scale=trunc(iw/2)*2:trunc(ih/2)*2")
+    static string[][] VideoCodec(string ext, string vf = Even)
     {
         switch (ext)
         {
@@ -299,7 +299,7 @@ static class Media
         // setpts divides timestamps by f, so the picture runs at the same speed as the chained
         // atempo.
         FfRaw(With(pre, VideoCodec(ext, "setpts=PTS/" + f.ToString("0.######",
-            System.Globalization.CultureInfo.InvariantCulture) + ",scale=trunc(iw/2)*2:trunc(ih/2)*2")), outPath);
+            System.Globalization.CultureInfo.InvariantCulture) + "," + Even)), outPath);
         return outPath;
     }
 
@@ -358,8 +358,7 @@ static class Media
     {
         // Clips are joined in file-name order, and the first of them sets the frame size.
         var ordered = files.OrderBy(f => Path.GetFileName(f), StringComparer.CurrentCultureIgnoreCase).ToList();
-        var (gw, gh) = DisplaySize(ordered[0]);
-        int W = gw, H = gh;
+        var (W, H) = DisplaySize(ordered[0]);
         if (W <= 0 || H <= 0) { W = 1920; H = 1080; }
         // Odd sizes are rounded down to even for the H.264 encoders.
         W -= W % 2; H -= H % 2;
@@ -491,8 +490,7 @@ static class Media
 
     public static string RedactVideo(string src, IReadOnlyList<(double X, double Y, double W, double H)> regions, int style)
     {
-        var (gw, gh) = DisplaySize(src);
-        int W = gw, H = gh;
+        var (W, H) = DisplaySize(src);
         if (W <= 0 || H <= 0) throw new ConvError("Couldn’t read the video size");
         W -= W % 2; H -= H % 2;
         var ext = VideoExt(src);
@@ -500,7 +498,7 @@ static class Media
 
         // The first filter makes the frame even so that it matches the W and H used for the region
         // maths.
-        var fc = new StringBuilder("[0:v]scale=trunc(iw/2)*2:trunc(ih/2)*2[v0];");
+        var fc = new StringBuilder("[0:v]" + Even + "[v0];");
         for (int i = 0; i < regions.Count; i++)
         {
             var r = regions[i];
@@ -536,7 +534,7 @@ static class Media
         {
             // With an unreadable duration, the seek becomes 0 and the first frame is used.
             Ff(new[] { "-ss", F3(Duration(src) / 3), "-i", src, "-frames:v", "1",
-                       "-vf", "scale=trunc(iw/2)*2:trunc(ih/2)*2" }, p);
+                       "-vf", Even }, p);
             using var fs = File.OpenRead(p);
             using var img = Image.FromStream(fs);
             // The image is copied into a new Bitmap so the stream can close and the temp file can
